@@ -180,7 +180,7 @@ namespace MxDefragModule
 			}
 
 			// Nothing runs for an empty string or one starting with NUL, but Dispose still runs.
-			if (!string.IsNullOrEmpty(driveToDefrag) && !driveToDefrag.StartsWith("\0"))
+			if (!string.IsNullOrEmpty(driveToDefrag) && !driveToDefrag.StartsWith("\0", StringComparison.Ordinal))
 			{
 				// multiple drives are separated by '|'
 				var splitedDrives = driveToDefrag.Split('|');
