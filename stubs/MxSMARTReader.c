@@ -27,7 +27,8 @@ typedef struct {
     Device *devices[256];
 } Instance;
 
-/* Reads the next line of the file that has at least four fields, split at '|' in place. */
+/* Reads the next line of the file that has at least four fields and an index from 0 to 255,
+ * split at '|' in place, and gives that index, or -1 at the end of the file. */
 static int readDevice(FILE *file, char *line, int size, char **fields) {
     while (fgets(line, size, file)) {
         int count = 0;
@@ -37,7 +38,8 @@ static int readDevice(FILE *file, char *line, int size, char **fields) {
             if ((field = strchr(field, '|'))) *field++ = '\0';
         }
         if (count == 4) fields[4] = "";
-        if (count >= 4 && atoi(fields[0]) >= 0 && atoi(fields[0]) <= 255) return atoi(fields[0]);
+        int index = count >= 4 ? atoi(fields[0]) : -1;
+        if (index >= 0 && index <= 255) return index;
     }
     return -1;
 }
@@ -108,10 +110,11 @@ int32_t GetFirmwareRevOfDevice(Device *device, uint16_t *buffer, int32_t size) {
 int32_t ReadSmartValuesOfDevice(Device *device, NativeSmartInfo *values, int32_t size) {
     char line[4096], *fields[5], *rest;
     int32_t count = 0;
+    int index;
     FILE *file = openDevices();
     if (!file) return 0;
-    while (readDevice(file, line, sizeof line, fields) >= 0) {
-        if (atoi(fields[0]) != device->index) continue;
+    while ((index = readDevice(file, line, sizeof line, fields)) >= 0) {
+        if (index != device->index) continue;
         for (char *item = strtok_r(fields[4], " ", &rest); item; item = strtok_r(NULL, " ", &rest)) {
             unsigned id, value, worst;
             unsigned long long raw;

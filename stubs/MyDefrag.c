@@ -50,7 +50,8 @@ int MydRunCommandline(Context *context, const char *commandline) {
             for (p += 3; *p == ' '; p++) {}
             char end = *p == '"' ? '"' : ' ';
             if (end == '"') p++;
-            size_t length = strchr(p, end) ? (size_t)(strchr(p, end) - p) : strlen(p);
+            const char *close = strchr(p, end);
+            size_t length = close ? (size_t)(close - p) : strlen(p);
             if (length >= sizeof script) length = sizeof script - 1;
             memcpy(script, p, length);
             script[length] = '\0';
