@@ -542,7 +542,7 @@ namespace MxDefragModule
 						{
 							// On another drive, 10 MFT-fragmented against 90 all gives 10%, 30
 							// normal against 70 compressed gives 30%, and the average is 20.
-							double mft = 100.0 * (filesMFTFragmented - vssSpace) / (filesMFTFragmented - vssSpace + filesAll);
+							double mft = 100.0 * (filesMFTFragmented - slackSpace) / (filesMFTFragmented - slackSpace + filesAll);
 							double allfiles = 100.0 * (filesNormalFragmented - slackSpace) / (filesNormalFragmented - slackSpace + filesCompressed);
 							double both = (mft + allfiles) / 2.0;
 
