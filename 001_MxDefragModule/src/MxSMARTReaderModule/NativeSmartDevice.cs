@@ -102,6 +102,7 @@ namespace MxSMARTReaderModule
             if (size > this._maxSize)
             {
                 this._maxSize = size;
+                Marshal.FreeHGlobal(mem);
                 throw new Exception("more SMART data available");
             }
 
@@ -141,7 +142,7 @@ namespace MxSMARTReaderModule
 
         public override int GetHashCode()
         {
-            return this._device.GetHashCode();
+            return (this.Model + this.Serial + this.Firmware).GetHashCode();
         }
         #endregion
 
