@@ -37,34 +37,32 @@ namespace MxDefragModule
 			// Stop comes before cleanup so that a run in progress gets MydStop while its context
 			// still exists.
 			this.Stop();
-			IntPtr intPtr = IntPtr.Zero;
+			IntPtr context = IntPtr.Zero;
 			// The handle is swapped to zero under the lock. Only one caller gets the non-zero
 			// pointer, so MydCleanup runs once per context, and from then on Stop and GetProgress
 			// see zero.
 			lock (this._criticalSectionForNativeContext)
 			{
-				intPtr = this._nativeContext;
+				context = this._nativeContext;
 				this._nativeContext = IntPtr.Zero;
 			}
 
-			if (intPtr != IntPtr.Zero)
+			if (context != IntPtr.Zero)
 			{
-				MyDefrag.MydCleanup(intPtr);
+				MyDefrag.MydCleanup(context);
 			}
 		}
 
 		public MxFragmentation()
 		{
-	        // Both separators are read before the language block below changes the thread culture.
-	        // The value comes from a delegate started with BeginInvoke, and EndInvoke waits for
-	        // it.
-	        var helper = new System.Common.Core.Function<string>(() => System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator);
-	        IAsyncResult helperResult = helper.BeginInvoke(null, null);
-	        _thousendSeparator = helper.EndInvoke(helperResult);
+			// Both separators are read before the language block below changes the thread culture.
+			// The value comes from a delegate started with BeginInvoke, and EndInvoke waits for
+			// it.
+			var readThousandSeparator = new Function<string>(() => CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator);
+			this._thousandSeparator = readThousandSeparator.EndInvoke(readThousandSeparator.BeginInvoke(null, null));
 
-	        var helper2 = new System.Common.Core.Function<string>(() => System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
-	        IAsyncResult helper2Result = helper2.BeginInvoke(null, null);
-	        _decimalSeparator = helper2.EndInvoke(helper2Result);
+			var readDecimalSeparator = new Function<string>(() => CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
+			this._decimalSeparator = readDecimalSeparator.EndInvoke(readDecimalSeparator.BeginInvoke(null, null));
 
 			#region Language
 
@@ -72,10 +70,10 @@ namespace MxDefragModule
 			CultureInfo tempCultureInfo = null;
 			// Underscores become hyphens, so "de_DE" turns into "de-DE". A name that
 			// CreateSpecificCulture rejects leaves the culture unchanged.
-			var lng = System.Common.Extensions.InstallConfig.GetValueFromKey("Language");
-			if (!string.IsNullOrEmpty(lng))
+			var language = InstallConfig.GetValueFromKey("Language");
+			if (!string.IsNullOrEmpty(language))
 			{
-				try { tempCultureInfo = CultureInfo.CreateSpecificCulture(lng.Replace("_", "-")); }
+				try { tempCultureInfo = CultureInfo.CreateSpecificCulture(language.Replace("_", "-")); }
 				catch (Exception) { }
 				if (tempCultureInfo != null)
 				{
@@ -169,14 +167,14 @@ namespace MxDefragModule
 			this.Dispose();
 
 			Environment.CurrentDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-			string defragModule = "";
+			string defragScript = "";
 			if (optimizeAfterwards)
 			{
-				defragModule = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "DefragmentOptimize.MyD");
+				defragScript = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "DefragmentOptimize.MyD");
 			}
 			else
 			{
-				defragModule = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Defragment.MyD");
+				defragScript = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Defragment.MyD");
 			}
 
 			// Nothing runs for an empty string or one starting with NUL, but Dispose still runs.
@@ -213,7 +211,7 @@ namespace MxDefragModule
 							this._nativeContext = context;
 						}
 
-						MyDefrag.MydRunCommandline(context, drives + "-r \"" + defragModule + "\"");
+						MyDefrag.MydRunCommandline(context, drives + "-r \"" + defragScript + "\"");
 					}
 				}
 			}
@@ -243,8 +241,7 @@ namespace MxDefragModule
 			{
 				if (this._nativeContext != IntPtr.Zero)
 				{
-					string input = "!ZoneCount! !ZoneNumber! !ProgressPercentage!";
-					MyDefrag.MydReplaceMacros(this._nativeContext, input, stateCode, stateCode.Capacity);
+					MyDefrag.MydReplaceMacros(this._nativeContext, "!ZoneCount! !ZoneNumber! !ProgressPercentage!", stateCode, stateCode.Capacity);
 					readSuccess = true;
 				}
 			}
@@ -259,7 +256,7 @@ namespace MxDefragModule
 						// Group separators are removed and the local decimal separator is mapped
 						// to the invariant one. With '.' for groups and ',' for decimals,
 						// "1.234,5" becomes "1234.5".
-						values[i] = values[i].Replace(this._thousendSeparator, string.Empty);
+						values[i] = values[i].Replace(this._thousandSeparator, string.Empty);
 						values[i] = values[i].Replace(this._decimalSeparator, CultureInfo.InvariantCulture.NumberFormat.NumberDecimalSeparator);
 					}
 					try
@@ -356,7 +353,7 @@ namespace MxDefragModule
 		#region private
 		private readonly object _criticalSectionForNativeContext = new object();
 		private IntPtr _nativeContext = IntPtr.Zero;
-		private readonly string _thousendSeparator;
+		private readonly string _thousandSeparator;
 		private readonly string _decimalSeparator;
 
 		/// <summary>
@@ -388,7 +385,7 @@ namespace MxDefragModule
 			// Sends MydStop to any run in progress and frees its context. A new context is created
 			// on demand below.
 			this.Dispose();
-			string rdefrag = string.Empty;
+			string volumeArgument = string.Empty;
 			List<Result> report = new List<Result>();
 
 			foreach (DriveInfo di in this.CheckableDrives)
@@ -416,7 +413,7 @@ namespace MxDefragModule
 					{
 
 						// Only the first character of the root is used, so "C:\" gives "-v C: ".
-						rdefrag = string.Format("-v {0}: ", drv[0]);
+						volumeArgument = string.Format("-v {0}: ", drv[0]);
 
 						bool isSuccess = false;
 
@@ -435,11 +432,11 @@ namespace MxDefragModule
 						long bytesPerCluster = 0;
 						StringBuilder bytesPerClusterBuffer = new StringBuilder(32);
 
-						long slackSpace = 0;
-						long vssSpace = 0;
+						long systemFileCount = 0;
+						long systemFileBytes = 0;
 
 						Environment.CurrentDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-						string analyzerModule = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Analyze.MyD");
+						string analyzeScript = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Analyze.MyD");
 
 						// The whole analysis holds the lock, so Stop and GetProgress on other
 						// threads wait until it ends.
@@ -450,7 +447,7 @@ namespace MxDefragModule
 								this._nativeContext = MyDefrag.MydInit();
 							}
 
-							MyDefrag.MydRunCommandline(this._nativeContext, rdefrag + "-r \"" + analyzerModule + "\"");
+							MyDefrag.MydRunCommandline(this._nativeContext, volumeArgument + "-r \"" + analyzeScript + "\"");
 
 							MyDefrag.MydReplaceMacros(this._nativeContext, "!FILES202N!", filesAllBuffer, filesAllBuffer.Capacity);
 							MyDefrag.MydReplaceMacros(this._nativeContext, "!FILES200N!", filesCompressedBuffer, filesCompressedBuffer.Capacity);
@@ -465,7 +462,7 @@ namespace MxDefragModule
 						{
 							// Same separator handling as in GetProgress. Any value that fails to
 							// parse drops this drive without adding a result.
-							string value = filesAllBuffer.ToString().Replace(this._thousendSeparator, string.Empty);
+							string value = filesAllBuffer.ToString().Replace(this._thousandSeparator, string.Empty);
 							value = value.Replace(this._decimalSeparator, CultureInfo.InvariantCulture.NumberFormat.NumberDecimalSeparator);
 							if (!long.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out filesAll))
 							{
@@ -475,7 +472,7 @@ namespace MxDefragModule
 
 						if (isSuccess)
 						{
-							string value = filesCompressedBuffer.ToString().Replace(this._thousendSeparator, string.Empty);
+							string value = filesCompressedBuffer.ToString().Replace(this._thousandSeparator, string.Empty);
 							value = value.Replace(this._decimalSeparator, CultureInfo.InvariantCulture.NumberFormat.NumberDecimalSeparator);
 							if (!long.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out filesCompressed))
 							{
@@ -485,7 +482,7 @@ namespace MxDefragModule
 
 						if (isSuccess)
 						{
-							string value = filesMFTFragmentedBuffer.ToString().Replace(this._thousendSeparator, string.Empty);
+							string value = filesMFTFragmentedBuffer.ToString().Replace(this._thousandSeparator, string.Empty);
 							value = value.Replace(this._decimalSeparator, CultureInfo.InvariantCulture.NumberFormat.NumberDecimalSeparator);
 							if (!long.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out filesMFTFragmented))
 							{
@@ -495,7 +492,7 @@ namespace MxDefragModule
 
 						if (isSuccess)
 						{
-							string value = filesNormalFragmentedBuffer.ToString().Replace(this._thousendSeparator, string.Empty);
+							string value = filesNormalFragmentedBuffer.ToString().Replace(this._thousandSeparator, string.Empty);
 							value = value.Replace(this._decimalSeparator, CultureInfo.InvariantCulture.NumberFormat.NumberDecimalSeparator);
 							if (!long.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out filesNormalFragmented))
 							{
@@ -505,7 +502,7 @@ namespace MxDefragModule
 
 						if (isSuccess)
 						{
-							string value = bytesPerClusterBuffer.ToString().Replace(this._thousendSeparator, string.Empty);
+							string value = bytesPerClusterBuffer.ToString().Replace(this._thousandSeparator, string.Empty);
 							value = value.Replace(this._decimalSeparator, CultureInfo.InvariantCulture.NumberFormat.NumberDecimalSeparator);
 							if (!long.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out bytesPerCluster))
 							{
@@ -517,13 +514,12 @@ namespace MxDefragModule
 						// On the system drive only, the lengths of pagefile.sys and hiberfil.sys
 						// are summed and the files found are counted. A file whose length cannot
 						// be read is skipped.
-						if (isSuccess && di.RootDirectory.ToString() == Path.GetPathRoot(Environment.SystemDirectory))
+						if (isSuccess && drv == Path.GetPathRoot(Environment.SystemDirectory))
 						{
-							var drivePath = di.RootDirectory.ToString();
 							string[] systemFiles = new string[]
 							{
-								drivePath + "pagefile.sys",
-								drivePath + "hiberfil.sys"
+								drv + "pagefile.sys",
+								drv + "hiberfil.sys"
 							};
 
 							foreach (string testFile in systemFiles)
@@ -531,19 +527,19 @@ namespace MxDefragModule
 								try
 								{
 									var fileInfo = new FileInfo(testFile);
-									vssSpace += fileInfo.Length;
-									slackSpace++;
+									systemFileBytes += fileInfo.Length;
+									systemFileCount++;
 								}
 								catch{	}
 							}
-						} //vss, slack space values
+						} //system files
 
 						if (isSuccess)
 						{
 							// On another drive, 10 MFT-fragmented against 90 all gives 10%, 30
 							// normal against 70 compressed gives 30%, and the average is 20.
-							double mft = 100.0 * (filesMFTFragmented - slackSpace) / (filesMFTFragmented - slackSpace + filesAll);
-							double allfiles = 100.0 * (filesNormalFragmented - slackSpace) / (filesNormalFragmented - slackSpace + filesCompressed);
+							double mft = 100.0 * (filesMFTFragmented - systemFileCount) / (filesMFTFragmented - systemFileCount + filesAll);
+							double allfiles = 100.0 * (filesNormalFragmented - systemFileCount) / (filesNormalFragmented - systemFileCount + filesCompressed);
 							double both = (mft + allfiles) / 2.0;
 
 							// Both sides are truncated, so 9.9 against a threshold of 10 gives
