@@ -91,11 +91,11 @@ namespace MxSMARTReaderModule
             // The first call learns how many entries exist, and the count is then cached.
             if (this._maxSize == 0)
             {
-                this._maxSize = NativeSmartReader.GetSmartDeviceInstance(this._device, IntPtr.Zero, 0);
+                this._maxSize = NativeSmartReader.ReadSmartValuesOfDevice(this._device, IntPtr.Zero, 0);
             }
 
             IntPtr mem = Marshal.AllocHGlobal(this._maxSize * Marshal.SizeOf(typeof(NativeSmartInfo)));
-            Int32 size = NativeSmartReader.GetSmartDeviceInstance(this._device, mem, this._maxSize);
+            Int32 size = NativeSmartReader.ReadSmartValuesOfDevice(this._device, mem, this._maxSize);
 
             // If the device reports more entries than fit, _maxSize grows and the call throws. A
             // retry allocates the larger buffer.

@@ -99,7 +99,7 @@ namespace MxSMARTReaderModule
         {
             if (Is64)
             {
-                _instance = CreateMxSMARTReaderInstance64();
+                this._instance = CreateMxSMARTReaderInstance64();
             }
             else
             {
@@ -193,7 +193,7 @@ namespace MxSMARTReaderModule
         /// Forwards to ReadSmartValuesOfDevice. NativeSmartDevice first calls it with a zero buffer
         /// and size 0 to learn the entry count.
         /// </summary>
-        internal static Int32 GetSmartDeviceInstance(IntPtr device, IntPtr values, Int32 arraySize)
+        internal static Int32 ReadSmartValuesOfDevice(IntPtr device, IntPtr values, Int32 arraySize)
         {
             if (Is64)
             {
