@@ -1,5 +1,3 @@
-using SystemApiWrapper;
-
 namespace SystemApiWrapper
 {
     public struct NativeIoStatusBlock
@@ -20,7 +18,7 @@ namespace SystemApiWrapper
         /// <summary>
         /// Reverses that cast; raw values outside int range make ToInt32 throw on 64-bit.
         /// </summary>
-        public NtStatusEnum Status => (NtStatusEnum)(uint)((System.IntPtr)_pointer).ToInt32();
+        public NtStatusEnum Status => (NtStatusEnum)(uint)_pointer.ToInt32();
 
         private System.IntPtr _pointer;
         private System.IntPtr _information;
